@@ -48,7 +48,7 @@ namespace ObsaDex.KeyValidation.FirstRun
                 // application made itself is kept.
                 Dependency.DependencyContainer.Resolve<IBackgroundTask<FirstRunEventArgs>>();
             }
-            catch (Microsoft.Practices.Unity.ResolutionFailedException)
+            catch (Unity.ResolutionFailedException)
             {
                 // Need to add our resolvable background worker because we need new intstances, not a singleton.
                 // Then Register the implementation type for that interface.

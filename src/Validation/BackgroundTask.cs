@@ -48,7 +48,7 @@ namespace ObsaDex.KeyValidation.Validation
 		{
 			try {
 				Dependency.DependencyContainer.Resolve<TTheInterface> ();
-			} catch (Microsoft.Practices.Unity.ResolutionFailedException) {
+			} catch (Unity.ResolutionFailedException) {
 				Dependency.DependencyContainer.RegisterType<TTheInterface, TTheType> ();
 			}
 		}
@@ -57,7 +57,7 @@ namespace ObsaDex.KeyValidation.Validation
 		{
 			try {
 				Dependency.DependencyContainer.Resolve<TTheInterface> ();
-			} catch (Microsoft.Practices.Unity.ResolutionFailedException) {
+			} catch (Unity.ResolutionFailedException) {
 				Dependency.DependencyContainer.RegisterInstance<TTheInterface> (theInstance);
 			}
 		}

@@ -41,7 +41,7 @@ namespace ObsaDex.KeyValidation.Validation
 			// BackgroundTask with its own subscribers.
 			try {
 				Dependency.DependencyContainer.Resolve<IBackgroundTask<ValidationEventArgs>> ();
-			} catch (Microsoft.Practices.Unity.ResolutionFailedException) {
+			} catch (Unity.ResolutionFailedException) {
 				Dependency.DependencyContainer.RegisterType<IBackgroundTask<ValidationEventArgs>, BackgroundTask<ValidationEventArgs>> ();
 			}
 		}
