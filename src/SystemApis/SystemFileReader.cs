@@ -19,9 +19,9 @@ namespace ObsaDex.KeyValidation.SystemApis
 				var filePath = fileName;
 				var bundleDir = Path.GetDirectoryName (Assembly.GetExecutingAssembly ().GetName ().CodeBase);
 				if (!String.IsNullOrEmpty (bundleDir)) {
-					// CodeBase is a file URI. After GetDirectoryName it begins with "file:\",
-					// which is removed to leave a local directory.
-					bundleDir = bundleDir.Replace ("file:\\", string.Empty);
+					// CodeBase is a file URI. After GetDirectoryName it begins with "file:\" on
+					// Windows and "file:" on Linux, which is removed to leave a local directory.
+					bundleDir = bundleDir.Replace ("file:\\", string.Empty).Replace ("file:", string.Empty);
 					filePath = Path.Combine (bundleDir, fileName);
 				}
 
