@@ -73,9 +73,9 @@ namespace ActivationServer
                         var head = ReadHead(tls);
                         var body = new byte[int.Parse(Header(head, "Content-Length") ?? "0")];
                         tls.ReadExactly(body);
-                        var path = head[0].Split(' ')[1];
-                        var (status, answer) = Answer(head, path, Encoding.UTF8.GetString(body));
-                        Console.WriteLine(Header(head, "Host") + " " + path + " -> " + status + " " + answer);
+                        var requestLine = head[0].Split(' ');
+                        var (status, answer) = Answer(head, requestLine[0], requestLine[1], Encoding.UTF8.GetString(body));
+                        Console.WriteLine(Header(head, "Host") + " " + requestLine[1] + " -> " + status + " " + answer);
                         Write(tls, "HTTP/1.1 " + status + "\r\nContent-Type: application/json\r\nContent-Length: " + answer.Length + "\r\nConnection: close\r\n\r\n" + answer);
                     }
                 }
@@ -90,7 +90,7 @@ namespace ActivationServer
         /// A POST must carry the public key and the signature that SecuredJsonRequest makes over
         /// the path and the body's top-level fields; else 401.
         /// </summary>
-        private static (string, string) Answer(string[] head, string path, string body)
+        private static (string, string) Answer(string[] head, string method, string path, string body)
         {
             var fields = ((IEnumerable<KeyValuePair<string, object>>)DynamicJson.Parse(body)).ToList();
             var queryString = string.Join("&", fields.Select(field => field.Key + "=" + field.Value));
@@ -99,7 +99,7 @@ namespace ActivationServer
             {
                 return ("401 Unauthorized", string.Empty);
             }
-            switch (head[0].Split(' ')[0] + " " + path)
+            switch (method + " " + path)
             {
                 case "POST /v/1/activation/validatekey":
                     return ("200 OK", "{\"ValidationResult\":1}");
