@@ -49,13 +49,18 @@ namespace ObsaDex.KeyValidation.Tests
             }
         }
 
+        public static string OutputFolder(string project)
+        {
+            return AppContext.BaseDirectory.Replace(Path.Combine("tests", "ObsaDex.KeyValidation.Tests"), project);
+        }
+
         /// <summary>
         /// Runs a program of this repository from its own output folder, built like this test project.
         /// </summary>
         private Process Start(string project, string assembly, params string[] arguments)
         {
             var startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "ObsaDex.KeyValidation.Tests"), project), assembly));
+            startInfo.ArgumentList.Add(Path.Combine(OutputFolder(project), assembly));
             foreach (var argument in arguments)
             {
                 startInfo.ArgumentList.Add(argument);
@@ -98,6 +103,16 @@ namespace ObsaDex.KeyValidation.Tests
         public void AFirstRunWithoutAKeyIsReported()
         {
             Assert.Contains("First run without key: Success", _fixture.SignedRun);
+        }
+
+        [Fact]
+        public void TheLibraryLoadsTheStubsFromItsOwnResources()
+        {
+            foreach (var dependency in new[] { "DynamicJson.dll", "ObsaDex.CloudServices.SecureApi.dll", "ObsaDex.DependencyInjection.dll" })
+            {
+                Assert.False(File.Exists(Path.Combine(ActivationServerFixture.OutputFolder("example"), dependency)), dependency);
+            }
+            Assert.Contains("Key validation: Invalid", _fixture.SignedRun);
         }
 
         [Fact]
