@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -13,7 +14,7 @@ namespace Costura
     /// </summary>
     static class AssemblyLoader
     {
-        static readonly Dictionary<string, bool> nullCache = new Dictionary<string, bool>();
+        static readonly ConcurrentDictionary<string, bool> nullCache = new ConcurrentDictionary<string, bool>();
 
         static readonly Dictionary<string, string> assemblyNames = new Dictionary<string, string>();
         static readonly Dictionary<string, string> symbolNames = new Dictionary<string, string>();
@@ -58,7 +59,7 @@ namespace Costura
 
             if (assembly == null)
             {
-                nullCache.Add(assemblyName, true);
+                nullCache.TryAdd(assemblyName, true);
 
                 // Retargetable references get one pass through the standard loader after the
                 // embedded lookup fails.

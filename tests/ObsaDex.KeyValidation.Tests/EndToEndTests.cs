@@ -1,8 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ObsaDex.KeyValidation.Tests
@@ -113,6 +117,21 @@ namespace ObsaDex.KeyValidation.Tests
                 Assert.False(File.Exists(Path.Combine(ActivationServerFixture.OutputFolder("example"), dependency)), dependency);
             }
             Assert.Contains("Key validation: Invalid", _fixture.SignedRun);
+        }
+
+        [Fact]
+        public void TheLoaderAnswersAMissingAssemblyAskedForOnManyThreadsAtOnce()
+        {
+            RuntimeHelpers.RunModuleConstructor(typeof(ObsaDex.KeyValidation.Validation.KeyValidator).Module.ModuleHandle);
+            for (var i = 0; i < 100; i++)
+            {
+                var name = "Missing" + i;
+                var loads = Enumerable.Range(0, 8).Select(_ => Task.Run(() => Assembly.Load(name))).ToArray();
+                foreach (var load in loads)
+                {
+                    Assert.IsType<FileNotFoundException>(Assert.ThrowsAny<Exception>(() => load.GetAwaiter().GetResult()));
+                }
+            }
         }
 
         [Fact]
