@@ -22,7 +22,7 @@ namespace ObsaDex.KeyValidation.SystemApis
 			// Sign URL
 			var webRequest = (HttpWebRequest)WebRequest.Create (Url);
 			webRequest.Accept = "application/json";
-			webRequest.ContentLength = jsonBody.Length;
+			webRequest.ContentLength = Encoding.UTF8.GetByteCount (jsonBody);
 			webRequest.ContentType = "application/json";
 			webRequest.Method = "POST";
 
@@ -50,7 +50,7 @@ namespace ObsaDex.KeyValidation.SystemApis
 			// Headers are all set before the request stream is opened, because they cannot change
 			// once writing starts.
 			using (Stream dataStream = webRequest.GetRequestStream ()) {
-				var data = Encoding.ASCII.GetBytes (jsonBody);
+				var data = Encoding.UTF8.GetBytes (jsonBody);
 				dataStream.Write (data, 0, data.Length);
 			}
 
