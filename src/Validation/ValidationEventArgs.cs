@@ -30,19 +30,19 @@ namespace ObsaDex.KeyValidation.Validation
 		{
 			switch (result) {
 				case ErrorResult.InternetConnectionError:
-					return Validation.ValidationResult.InternetConnectionError;
+					return ValidationResult.InternetConnectionError;
 				case ErrorResult.PossibleProxyError:
-					return Validation.ValidationResult.PossibleProxyError;
+					return ValidationResult.PossibleProxyError;
 				case ErrorResult.ProxyError:
-					return Validation.ValidationResult.ProxyError;
+					return ValidationResult.ProxyError;
 				case ErrorResult.ResultNotSet:
-					return Validation.ValidationResult.ResultNotSet;
+					return ValidationResult.ResultNotSet;
 				case ErrorResult.ServerError:
-					return Validation.ValidationResult.ServerError;
+					return ValidationResult.ServerError;
 				case ErrorResult.TimeoutError:
-					return Validation.ValidationResult.TimeoutError;
+					return ValidationResult.TimeoutError;
 				default:
-					return Validation.ValidationResult.Error;
+					return ValidationResult.Error;
 			}
 		}
 	}
