@@ -125,10 +125,10 @@ namespace Costura
             if (fullname.EndsWith(".zip"))
             {
                 using (var stream = executingAssembly.GetManifestResourceStream(fullname))
-                using (var gzip = new DeflateStream(stream, CompressionMode.Decompress))
+                using (var deflateStream = new DeflateStream(stream, CompressionMode.Decompress))
                 {
                     var memStream = new MemoryStream();
-                    CopyTo(gzip, memStream);
+                    CopyTo(deflateStream, memStream);
 
                     // Rewind so the reader starts at the first byte.
                     memStream.Position = 0;
